@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ClientSetup.WPF.Controls
+{
+    /// <summary>
+    /// Interaction logic for EnhancedTextBox.xaml
+    /// </summary>
+    public partial class EnhancedTextBox : UserControl
+    {
+    }
+}
