@@ -142,7 +142,10 @@ namespace ClientSetup.WPF
                         SingleInstance();
                         Engine.Log(LogLevel.Verbose, "Starting user interface");
                         Form = new MainWindow();
-                        Form.WebClientPath();
+                        StartGui(Form.WebClientPath());
+                        Form.Show();
+                        // Detection reads DWBootstrapper.Visible, which StartGui fills.
+                        Engine.Detect();
                         break;
                     default:
                         SilentInstall();
@@ -455,12 +458,11 @@ namespace ClientSetup.WPF
         {
             if(Model.Command.Display == Display.Passive || Model.Command.Display == Display.Full)
             {
-                // Every key here must already be in InstallPlan, or this throws
-                // KeyNotFoundException; OnApplyComplete guards the same check with ContainsKey.
-                if(InstallPlan[ModuleId.Desktop] == RequestState.Present || InstallPlan[ModuleId.OCRWindow] == RequestState.Present || InstallPlan[ModuleId.ExchangeDW] == RequestState.Present
-                   || InstallPlan[ModuleId.OpenInDW] == RequestState.Present || InstallPlan[ModuleId.ECMDrive] == RequestState.Present || InstallPlan[ModuleId.PrereqKB946308] == RequestState.Present
-                   || InstallPlan[ModuleId.PrereqKB950098] == RequestState.Present || InstallPlan[ModuleId.DesktopTask] == RequestState.Present
-                   || InstallPlan[ModuleId.PrereqMsi45] == RequestState.Present)
+                // A module missing from InstallPlan is not planned Present, as in OnApplyComplete.
+                if((InstallPlan.ContainsKey(ModuleId.Desktop) && InstallPlan[ModuleId.Desktop] == RequestState.Present) || (InstallPlan.ContainsKey(ModuleId.OCRWindow) && InstallPlan[ModuleId.OCRWindow] == RequestState.Present) || (InstallPlan.ContainsKey(ModuleId.ExchangeDW) && InstallPlan[ModuleId.ExchangeDW] == RequestState.Present)
+                   || (InstallPlan.ContainsKey(ModuleId.OpenInDW) && InstallPlan[ModuleId.OpenInDW] == RequestState.Present) || (InstallPlan.ContainsKey(ModuleId.ECMDrive) && InstallPlan[ModuleId.ECMDrive] == RequestState.Present) || (InstallPlan.ContainsKey(ModuleId.PrereqKB946308) && InstallPlan[ModuleId.PrereqKB946308] == RequestState.Present)
+                   || (InstallPlan.ContainsKey(ModuleId.PrereqKB950098) && InstallPlan[ModuleId.PrereqKB950098] == RequestState.Present) || (InstallPlan.ContainsKey(ModuleId.DesktopTask) && InstallPlan[ModuleId.DesktopTask] == RequestState.Present)
+                   || (InstallPlan.ContainsKey(ModuleId.PrereqMsi45) && InstallPlan[ModuleId.PrereqMsi45] == RequestState.Present))
                 {
                     try
                     {
@@ -863,10 +865,9 @@ namespace ClientSetup.WPF
             }
             if(args.Restart)
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce");
-                // This writes under RunOnce so the setup starts again after reboot. OpenSubKey
-                // without write access returns a read-only key.
-                key?.SetValue("DWBootstrapper", Assembly.GetEntryAssembly(), RegistryValueKind.String);
+                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", true);
+                // This writes the running setup under RunOnce so it starts again after reboot.
+                key?.SetValue("DWBootstrapper", Process.GetCurrentProcess().MainModule.FileName, RegistryValueKind.String);
             }
 
             base.OnRestartRequired(args);
@@ -1027,9 +1028,9 @@ namespace ClientSetup.WPF
 
         private bool ShowRestartMessage()
         {
-            System.Windows.Window thisWindow = System.Windows.Window.GetWindow(Form);
             bool restart = false;
-            Dispatcher.Invoke(new Action(() => restart = Form.ShowRestartMessage(thisWindow)));
+            // The window belongs to the UI thread, so its owner is taken there.
+            Dispatcher.Invoke(new Action(() => restart = Form.ShowRestartMessage(System.Windows.Window.GetWindow(Form))));
             return restart;
         }
         
