@@ -61,7 +61,16 @@ namespace Burn
             Command command = MakeCommand(
                 args.Contains("/uninstall") ? LaunchAction.Uninstall : LaunchAction.Install,
                 args.Contains("/quiet") ? Display.None : args.Contains("/passive") ? Display.Passive : Display.Full);
-            ba = new BootstrapperApplicationFactory().Create(this, ref command);
+            try
+            {
+                ba = new BootstrapperApplicationFactory().Create(this, ref command);
+            }
+            catch(Exception e)
+            {
+                // Burn logs the failure and ends with its error code.
+                Log(LogLevel.Error, "Failed to create the bootstrapper application: " + e);
+                return e.HResult;
+            }
             ba.OnStartup();
             foreach(Action action in queue.GetConsumingEnumerable())
             {
