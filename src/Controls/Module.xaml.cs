@@ -47,7 +47,7 @@ namespace ClientSetup.WPF.Controls
             {
                 isChecked = value;
                 ToggleInstallImage.Source = LoadImage(value ? "images\\Tick.png" : "images\\Untick.png");
-                StatusText.Text = value ? ChosenText() : (possibleAction == ModuleAction.Install ? string.Empty : Properties.Resources.PackageAlreadyInstalled);
+                StatusText.Text = value ? ChosenText() : (possibleAction == ModuleAction.Uninstall || possibleAction == ModuleAction.Upgrade ? Properties.Resources.PackageAlreadyInstalled : string.Empty);
                 if(value)
                 {
                     window.buttonMainWindow.IsEnabled = true;
