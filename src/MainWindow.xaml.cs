@@ -128,7 +128,11 @@ namespace ClientSetup.WPF
 
         public void OnError(ModuleId id)
         {
-            InstallProgressTextChange(string.Format(Properties.Resources.InstallationError, Row(id)?.ModuleHeadline.Text), id);
+            Module row = Row(id);
+            if(row != null)
+            {
+                row.StatusText.Text = string.Format(Properties.Resources.InstallationError, row.ModuleHeadline.Text);
+            }
         }
 
         public void InstallProgressTextChange(string text, ModuleId id)

@@ -156,8 +156,9 @@ namespace Burn
                     RequestState requested = action == LaunchAction.Uninstall ? RequestState.Absent : RequestState.Present;
                     Call("OnPlanPackageBegin", () => ba.OnPlanPackageBegin(package, ref requested), Result.None);
                     planned[package] = requested;
-                    ActionState execute = Target(package) == states[package] ? ActionState.None
-                        : Target(package) == PackageState.Present ? ActionState.Install : ActionState.Uninstall;
+                    PackageState target = Target(package);
+                    ActionState execute = target == states[package] ? ActionState.None
+                        : target == PackageState.Present ? ActionState.Install : ActionState.Uninstall;
                     Call("OnPlanPackageComplete", () => ba.OnPlanPackageComplete(package, 0, states[package], requested, execute, ActionState.None));
                 }
                 Call("OnPlanComplete", () => ba.OnPlanComplete(0));
