@@ -139,7 +139,10 @@ namespace ClientSetup.WPF
                 {
                     case Display.Full: // Launched by hand?
                     case Display.Passive: // Launched as helper?
-                        SingleInstance();
+                        if(!SingleInstance())
+                        {
+                            return;
+                        }
                         Engine.Log(LogLevel.Verbose, "Starting user interface");
                         Form = new MainWindow();
                         StartGui(Form.WebClientPath());
@@ -177,7 +180,7 @@ namespace ClientSetup.WPF
                     if(HiddenPackages.LanguagePackList().Contains(module))
                     {
                         Engine.Log(LogLevel.Verbose, "Found language pack [" + module + "]");
-                        InstallPlan.Add(module, RequestState.ForceAbsent);
+                        InstallPlan[module] = RequestState.ForceAbsent;
                         if(UpgradeList.Contains(module))
                         {
                             UpgradeList.Remove(module);
@@ -189,9 +192,8 @@ namespace ClientSetup.WPF
                     {
                         Engine.Log(LogLevel.Verbose, "Found a module that is not supported on your operating system [" + module + "]");
 
-                        // The indexer overwrites any existing entry, while InstallPlan.Add in the
-                        // other branches throws if detection already placed the module in the
-                        // plan.
+                        // The indexer overwrites any entry that detection already made, as in the
+                        // other branches.
                         MachineState[module] = PackageState.Absent;
                         InstallPlan[module] = RequestState.None;
 
@@ -200,7 +202,7 @@ namespace ClientSetup.WPF
                         // RalviVik Dependency (Server) found.
                     else if(HiddenPackages.RalviVikDependecy(module))
                     {
-                        InstallPlan.Add(module, HiddenPackages.CheckDependencyRequestState(module));
+                        InstallPlan[module] = HiddenPackages.CheckDependencyRequestState(module);
                         if(InstallPlan[module] == RequestState.Present)
                         {
                             UpgradeList.Add(module);
@@ -211,7 +213,7 @@ namespace ClientSetup.WPF
                     {
                         Engine.Log(LogLevel.Verbose, "Found a standard package [" + module + "]");
                         UpgradeList.Add(module);
-                        InstallPlan.Add(module, RequestState.Present);
+                        InstallPlan[module] = RequestState.Present;
                     }
                 }
                 else
@@ -239,27 +241,23 @@ namespace ClientSetup.WPF
                 else if(!Util.AllowedOnOperatingSystem(module))
                 {
                     Engine.Log(LogLevel.Standard, module + " is not allowed on your operating system.");
-                    // Add throws if the module already has an entry, unlike the indexer
-                    // assignments around it.
-                    _state.Add(module, PackageState.Absent);
+                    _state[module] = PackageState.Absent;
                     InstallPlan[module] = RequestState.None;
                     Engine.Log(LogLevel.Standard, module + " is now scheduled for removal");
                 }
                 else if(args.Operation == RelatedOperation.MajorUpgrade && Hotfix.RegistryVersionNumber(module) == null)
                 {
                     UpgradeList.Add(module);
-                    InstallPlan.Add(module, RequestState.Present);
+                    InstallPlan[module] = RequestState.Present;
                 }
                 // Reinstall the apps if the installed Desktop version is older than 6.5.
                 var v65 = new Version(6, 5, 0, 0);
                 if(args.PackageId == ModuleId.Desktop.ToString() && (Version)args.Version < v65)
                 {
-                    // Add throws if any of these modules was already planned earlier in detection,
-                    // for instance by the major-upgrade branch above.
-                    InstallPlan.Add(ModuleId.OCRWindow, RequestState.Present);
-                    InstallPlan.Add(ModuleId.ExchangeDW, RequestState.Present);
-                    InstallPlan.Add(ModuleId.OpenInDW, RequestState.Present);
-                    InstallPlan.Add(ModuleId.ECMDrive, RequestState.Present);
+                    InstallPlan[ModuleId.OCRWindow] = RequestState.Present;
+                    InstallPlan[ModuleId.ExchangeDW] = RequestState.Present;
+                    InstallPlan[ModuleId.OpenInDW] = RequestState.Present;
+                    InstallPlan[ModuleId.ECMDrive] = RequestState.Present;
                     UpgradeList.Add(ModuleId.OCRWindow);
                     UpgradeList.Add(ModuleId.ExchangeDW);
                     UpgradeList.Add(ModuleId.OpenInDW);
@@ -282,8 +280,9 @@ namespace ClientSetup.WPF
 
                 var module = EnumHelper.ParseEnum<ModuleId>(args.PackageId);
                 
-                // Uninstall MSI if its going to be upgraded through MSP
-                _state.Add(module, UpgradeList.Contains(module) ? PackageState.Absent : args.State);
+                // Uninstall MSI if its going to be upgraded through MSP; otherwise a state that
+                // detection already recorded for the module stays.
+                _state[module] = UpgradeList.Contains(module) ? PackageState.Absent : _state.ContainsKey(module) ? _state[module] : args.State;
                 
                 // The event args are rebuilt so the base class sees the adjusted state, reporting
                 // a module on the upgrade list as Absent even when its MSI is installed.
@@ -421,9 +420,9 @@ namespace ClientSetup.WPF
             if(Model.Command.Display == Display.Passive || Model.Command.Display == Display.Full)
             {
                 var module = EnumHelper.ParseEnum<ModuleId>(args.PackageId    );
-                // This indexer throws if the module was never planned. The upgrade check below
-                // runs second, so Present wins over Absent for modules being upgraded.
-                if(InstallPlan[module] == RequestState.Absent)
+                // The upgrade check below runs second, so Present wins over Absent for modules
+                // being upgraded.
+                if(InstallPlan.ContainsKey(module) && InstallPlan[module] == RequestState.Absent)
                 {
                     args.State = RequestState.Absent;
                 }
@@ -444,7 +443,7 @@ namespace ClientSetup.WPF
                 // the upgrade applies on top of that.
                 ActionState toPass = UpgradeList.Contains(module) ? ActionState.Uninstall : args.Execute;
                 planPackageCompleteEventArgs = new PlanPackageCompleteEventArgs(args.PackageId, args.Status,
-                    MachineState[module], InstallPlan[module], toPass, args.Rollback);
+                    MachineState[module], InstallPlan.ContainsKey(module) ? InstallPlan[module] : args.Requested, toPass, args.Rollback);
 
                 if(args.PackageId == "Desktop" && args.Requested == RequestState.Present && Environment.OSVersion.Version.Major == 5)
                 {
@@ -466,15 +465,13 @@ namespace ClientSetup.WPF
                 {
                     try
                     {
-                        // Only the first running RalviVik.Desktop process is killed; any others are
-                        // left running.
+                        // Every running RalviVik.Desktop process is killed.
                         Process[] all = Process.GetProcesses();
                         foreach(Process p in all)
                         {
                             if(p.ProcessName.Equals("RalviVik.Desktop", StringComparison.OrdinalIgnoreCase))
                             {
                                 p.Kill();
-                                break;
                             }
                         }
                     }
@@ -724,14 +721,17 @@ namespace ClientSetup.WPF
                     Dispatcher.Invoke(new Action(() => Form.PackageInstallationCompleted(0, false)));
                 }
             }
-            // This runs in every display mode, including silent, and it always shows a modal box
-            // with Form as owner.
+            // This runs in every display mode, including silent; the modal box with Form as owner
+            // is shown on the UI thread, and only in the window modes.
             if(args.Status != 0)
             {
                 Engine.Log(LogLevel.Error, "There was a problem acquiring the package. Please check if you have access to the location where the MSIs are stored and if your Root Certificates are all up to date.");
                 Engine.Log(LogLevel.Debug, string.Format("Status: {0}", args.Status));
                 System.Windows.Window thisWindow = Form;            
-                System.Windows.MessageBox.Show(thisWindow, Resources.DownloadError, Resources.WindowTitle, MessageBoxButton.OK, System.Windows.MessageBoxImage.Error, MessageBoxResult.OK, MessageBoxOptions.None);
+                if(Model.Command.Display == Display.Passive || Model.Command.Display == Display.Full)
+                {
+                    Dispatcher.Invoke(new Action(() => System.Windows.MessageBox.Show(thisWindow, Resources.DownloadError, Resources.WindowTitle, MessageBoxButton.OK, System.Windows.MessageBoxImage.Error, MessageBoxResult.OK, MessageBoxOptions.None)));
+                }
             }
             base.OnCacheComplete(args);
         }
@@ -861,7 +861,7 @@ namespace ClientSetup.WPF
             Engine.Log(LogLevel.Standard, "Now entering OnRestartRequired");
             if(Model.Command.Display == Display.Passive || Model.Command.Display == Display.Full)
             {
-                args.Restart = Form.RestartRequired();
+                Dispatcher.Invoke(new Action(() => args.Restart = Form.RestartRequired()));
             }
             if(args.Restart)
             {
@@ -880,7 +880,7 @@ namespace ClientSetup.WPF
             Engine.Log(LogLevel.Standard, "Calculating disk space requirements...");
             try
             {
-                int neededDiskSpace = 0;
+                long neededDiskSpace = 0;
 
                 string dwinstallpath = Form.GetAssemblyLocation();
                 neededDiskSpace = NeededDiskSpace(neededDiskSpace, dwinstallpath);
@@ -1004,7 +1004,7 @@ namespace ClientSetup.WPF
         ///     The path to the BootstrapperApplicationData.xml.  The file should be in the same folder as the
         ///     .exe.
         /// </param>
-        private int NeededDiskSpace(int totalSize, string folder)
+        private long NeededDiskSpace(long totalSize, string folder)
         {
             XDocument settings = XDocument.Load(Path.Combine(folder, "BootstrapperApplicationData.xml"));
             IEnumerable<XElement> package = settings.Descendants(wixNS + "WixPackageProperties");
@@ -1017,9 +1017,8 @@ namespace ClientSetup.WPF
                     XElement element = package.FirstOrDefault(x => x.Attribute("Package").Value.Equals(item.Key.ToString()) && x.Attributes("InstalledSize").Any());
                     if(element != null)
                     {
-                        // Int32.Parse throws on a non-numeric size, and a large total can overflow
-                        // int.
-                        totalSize += Int32.Parse(element.Attribute("InstalledSize").Value);
+                        // Int64.Parse throws on a non-numeric size.
+                        totalSize += Int64.Parse(element.Attribute("InstalledSize").Value);
                     }
                 }
             }
@@ -1112,7 +1111,7 @@ namespace ClientSetup.WPF
             settings = new Settings(webClientPath);
         }
 
-        private void SingleInstance()
+        private bool SingleInstance()
         {
             bool mutexCreated;
             // A named mutex allows one interactive instance per session; a second instance shows a
@@ -1124,6 +1123,7 @@ namespace ClientSetup.WPF
                 Engine.Log(LogLevel.Error, "Installer already running");
                 Exit(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.Error);
             }
+            return mutexCreated;
         }
 
         #endregion
@@ -1146,7 +1146,7 @@ namespace ClientSetup.WPF
 
             if(!rebootRequired)
             {
-                RegistryKey key2 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate");
+                RegistryKey key2 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update");
 
                 if(key2 != null && key2.GetSubKeyNames().Contains("RebootRequired"))
                 {
@@ -1156,7 +1156,7 @@ namespace ClientSetup.WPF
                 }
                 else
                 {
-                    Engine.Log(LogLevel.Verbose, "WindowsUpdate\\RebootRequired was not found in the registry.");
+                    Engine.Log(LogLevel.Verbose, "WindowsUpdate\\Auto Update\\RebootRequired was not found in the registry.");
                 }
             }
             return !rebootRequired;

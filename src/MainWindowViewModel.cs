@@ -245,10 +245,11 @@ namespace ClientSetup.WPF
             if (moduleId == ModuleId.SystemUpdate)
                 action = ModuleAction.Upgrade;
             // The description must be replaced before the Module is built. An incompatible package
-            // that is already installed gets the uninstall wording.
+            // that is already installed gets the uninstall wording; one that detection never
+            // recorded counts as not installed.
             if (!Util.AllowedOnOperatingSystem(moduleId))
             {
-                if(DWBootstrapper.MachineState[moduleId] != PackageState.Present)
+                if(!DWBootstrapper.MachineState.ContainsKey(moduleId) || DWBootstrapper.MachineState[moduleId] != PackageState.Present)
                     moduleDescription = Resources.NotCompatibleAppDescription;
                 else
                     moduleDescription = Resources.UninstallNotCompatibleAppDescription;

@@ -38,15 +38,17 @@ namespace ClientSetup.WPF
         {
             try
             {
-                // Synchronize rights are enough to wait on the mutex.
-                Mutex mutexMsiExecute = Mutex.OpenExisting(@"Global\_MSIExecute", MutexRights.Synchronize);
-                bool isWithinMaxWaitTime = mutexMsiExecute.WaitOne(maxWaitTime, false);
-                // The mutex is released at once so this process does not block other installs
-                // while it owns it.
-                if (isWithinMaxWaitTime)
-                    mutexMsiExecute.ReleaseMutex();
-                // Returns false only when the wait times out.
-                return isWithinMaxWaitTime;
+                // Synchronize rights wait on the mutex, and Modify rights release it.
+                using (Mutex mutexMsiExecute = Mutex.OpenExisting(@"Global\_MSIExecute", MutexRights.Synchronize | MutexRights.Modify))
+                {
+                    bool isWithinMaxWaitTime = mutexMsiExecute.WaitOne(maxWaitTime, false);
+                    // The mutex is released at once so this process does not block other installs
+                    // while it owns it.
+                    if (isWithinMaxWaitTime)
+                        mutexMsiExecute.ReleaseMutex();
+                    // Returns false only when the wait times out.
+                    return isWithinMaxWaitTime;
+                }
             }
             catch (WaitHandleCannotBeOpenedException)
             {

@@ -50,7 +50,7 @@ namespace ClientSetup.WPF.Controls
                 // which is then compared with the width it actually got.
                 Measure(new Size(Double.PositiveInfinity, Double.PositiveInfinity));
                 double actualTextWidth = DesiredSize.Width;
-                SetValue(IsTextTrimmedKey, actualTextWidth > ActualWidth * 2);
+                SetValue(IsTextTrimmedKey, actualTextWidth > ActualWidth);
             }
         }
     }
